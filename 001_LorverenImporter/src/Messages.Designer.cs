@@ -137,6 +137,12 @@ namespace Lorveren.Importer {
             }
         }
         
+        internal static string SendImportResultError {
+            get {
+                return ResourceManager.GetString("SendImportResultError", resourceCulture);
+            }
+        }
+        
         internal static string SuccessMessage {
             get {
                 return ResourceManager.GetString("SuccessMessage", resourceCulture);
@@ -158,6 +164,12 @@ namespace Lorveren.Importer {
         internal static string UnknownError {
             get {
                 return ResourceManager.GetString("UnknownError", resourceCulture);
+            }
+        }
+        
+        internal static string UserAuthenticationFailure {
+            get {
+                return ResourceManager.GetString("UserAuthenticationFailure", resourceCulture);
             }
         }
     }
