@@ -107,12 +107,8 @@ namespace Lorveren.Importer.Tests
             using (var service = StandIn.Service("--auth-code 4321"))
             {
                 var settings = Configure("localhost", service);
-                var input = Interactive();
-                var parsed = CertificateIdentifier.Parse("S1|CA1|UCS_POLICY|U1");
-                input.SiteId = parsed.SiteId;
-                input.CertificateAuthorityId = parsed.CertificateAuthorityId;
-                input.PolicyId = parsed.PolicyId;
-                input.RequestId = parsed.RequestId;
+                var input = CertificateIdentifier.Parse("S1|CA1|UCS_POLICY|U1");
+                input.AssetManagementTool = "0";
                 var session = Entrypoint.Greeting(settings.Greeting, input, Entrypoint.UserAgent);
                 var pin = PinGenerator.GeneratePin(10);
 
