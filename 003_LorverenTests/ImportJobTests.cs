@@ -51,13 +51,18 @@ namespace Lorveren.Importer.Tests
             return input;
         }
 
-        static bool InStore(StoreName name, X509Certificate2 certificate)
+        static int InStore(StoreName name, X509FindType type, string value)
         {
             var store = new X509Store(name, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
-            var found = store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).Count > 0;
+            var found = store.Certificates.Find(type, value, false).Count;
             store.Close();
             return found;
+        }
+
+        static bool InStore(StoreName name, X509Certificate2 certificate)
+        {
+            return InStore(name, X509FindType.FindByThumbprint, certificate.Thumbprint) > 0;
         }
 
         static X509Certificate2 ServiceCa(SettingProperties settings)
@@ -75,9 +80,7 @@ namespace Lorveren.Importer.Tests
                 var result = Entrypoint.Execute("S1|CA1|UCS_POLICY|" + requestId, Interactive(), settings);
 
                 Assert.Equal(requestId, result.InstalledCertificate);
-                var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                store.Open(OpenFlags.ReadOnly);
-                Assert.Single(store.Certificates.Find(X509FindType.FindBySubjectName, requestId, false).Cast<X509Certificate2>());
+                Assert.Equal(1, InStore(StoreName.My, X509FindType.FindBySubjectName, requestId));
                 Assert.True(InStore(StoreName.Root, ServiceCa(settings)));
                 Assert.True(service.Printed("req_id=" + requestId + " import_result=0 "));
             }
@@ -172,10 +175,7 @@ namespace Lorveren.Importer.Tests
 
             CertificateInstaller.InstallDeviceCertificate(ca, StoreLocation.CurrentUser, "0", "0");
             CertificateInstaller.InstallRootCertificates(ca, StoreLocation.CurrentUser);
-            var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly);
-            Assert.Single(store.Certificates.Find(X509FindType.FindByThumbprint, ca[0].Thumbprint, false).Cast<X509Certificate2>());
-            store.Close();
+            Assert.Equal(1, InStore(StoreName.Root, X509FindType.FindByThumbprint, ca[0].Thumbprint));
 
             CertificateInstaller.RemoveRootCertificates(ca, StoreLocation.CurrentUser);
             Assert.False(InStore(StoreName.Root, ca[0]));
