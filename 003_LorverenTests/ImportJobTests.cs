@@ -10,7 +10,7 @@ using Xunit;
 namespace Lorveren.Importer.Tests
 {
     /// <summary>
-    /// Each import job against the stand-in service (and tinyproxy), calling the library as MainWin,
+    /// Each import job against the stand-in service (and squid), calling the library as MainWin,
     /// Program and the dialogs call it.
     /// </summary>
     public class ImportJobTests
@@ -144,25 +144,16 @@ namespace Lorveren.Importer.Tests
         public void AssetManagementSignsInToTheProxy()
         {
             // Mono sends no loopback URL through a proxy, so the service is named by host name.
-            // tinyproxy closes after a 407 without reading the request body, and Mono sends the body
-            // late, so the answer is sometimes lost to a reset (NetworkError): such a try is repeated
-            // with a new tinyproxy, which Mono reaches on a connection of its own.
             using (var service = StandIn.Service())
+            using (var proxy = StandIn.Proxy())
             {
                 var settings = Configure(Dns.GetHostName(), service);
-                Func<string[], ImportResult> throughProxy = user =>
-                {
-                    ImportResult result = null;
-                    for (var tries = 0; tries < 5 && (result == null || (result.ErrorData != null && result.ErrorData.ErrorCode == ImportErrorCode.NetworkError)); tries++)
-                        using (var proxy = StandIn.Proxy())
-                            result = Entrypoint.Execute("", AssetManagement(new[] { "Org", "", "S1", "CA1/UCS_POLICY", "127.0.0.1:" + proxy.Port }.Concat(user).ToArray()), settings);
-                    return result;
-                };
+                Func<string[], ImportResult> throughProxy = user => Entrypoint.Execute("", AssetManagement(new[] { "Org", "", "S1", "CA1/UCS_POLICY", "127.0.0.1:" + proxy.Port }.Concat(user).ToArray()), settings);
 
                 Assert.Equal("AM1", throughProxy(new[] { "lorveren", "proxy-secret" }).InstalledCertificate);
-                Assert.Null(throughProxy(new[] { "lorveren", "wrong" }).InstalledCertificate);
+                Assert.Equal(ImportErrorCode.ProxyAuthenticateError, throughProxy(new[] { "lorveren", "wrong" }).ErrorData.ErrorCode);
                 Assert.Equal(ImportErrorCode.ProxyAuthenticateError, throughProxy(new string[0]).ErrorData.ErrorCode);
-                Assert.Single(service.Output.Split('\n').Where(line => line.Contains("/greeting")));
+                Assert.Single(service.Output.Split('\n'), line => line.Contains("/greeting"));
             }
         }
 

@@ -10,7 +10,7 @@ using System.Threading;
 namespace Lorveren.Importer.Tests
 {
     /// <summary>
-    /// Starts the stand-in certificate service or tinyproxy on a free port, keeps what it prints, and
+    /// Starts the stand-in certificate service or squid on a free port, keeps what it prints, and
     /// ends it by process id.
     /// </summary>
     sealed class StandIn : IDisposable
@@ -43,14 +43,17 @@ namespace Lorveren.Importer.Tests
             return new StandIn("dotnet", port => string.Format("{0} --port {1} {2}", ServiceDll.Value, port, options));
         }
 
-        /// <summary>tinyproxy with stubs/tinyproxy.conf, moved to a free port.</summary>
+        /// <summary>squid with stubs/squid.conf, moved to a free port, its password file beside it.</summary>
         public static StandIn Proxy()
         {
-            return new StandIn("tinyproxy", port =>
+            return new StandIn("squid", port =>
             {
-                var conf = Path.Combine(Path.GetTempPath(), "tinyproxy-" + port + ".conf");
-                File.WriteAllText(conf, Regex.Replace(File.ReadAllText(Path.Combine(Root, "stubs", "tinyproxy.conf")), @"(?m)^Port \d+", "Port " + port));
-                return "-d -c " + conf;
+                var conf = Path.Combine(Path.GetTempPath(), "squid-" + port + ".conf");
+                var passwords = Path.ChangeExtension(conf, "passwd");
+                File.Copy(Path.Combine(Root, "stubs", "squid.passwd"), passwords, true);
+                var text = File.ReadAllText(Path.Combine(Root, "stubs", "squid.conf")).Replace("stubs/squid.passwd", passwords);
+                File.WriteAllText(conf, Regex.Replace(text, @"(?m)^http_port 127\.0\.0\.1:\d+", "http_port 127.0.0.1:" + port));
+                return "-N -f " + conf;
             });
         }
 
