@@ -123,6 +123,11 @@ namespace Lorveren.Importer.Tests
                 var device = Entrypoint.RetrieveDeviceCertificate4UPN(settings.DeviceKey, session, "user_authenticate", "4321", pin, settings.Error, settings.SessionError, true);
                 Assert.Equal("U1", device[0].GetCertificateCN());
             }
+            // The next import starts afresh: a request that needs no code is installed at once.
+            using (var service = StandIn.Service())
+            {
+                Assert.Equal("U2", Entrypoint.Execute("S1|CA1|UCS_POLICY|U2", Interactive(), Configure("localhost", service)).InstalledCertificate);
+            }
         }
 
         [Fact]

@@ -4,7 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Xunit;
 
 namespace Lorveren.Importer.Tests
@@ -109,6 +111,14 @@ namespace Lorveren.Importer.Tests
             {
                 Entrypoint.isUpn = false;
             }
+        }
+
+        [Fact]
+        public void TextsHashByEveryCharacter()
+        {
+            // The device's user_id is made of these hashes of its MAC addresses.
+            Assert.Equal(new SHA1Managed().ComputeHash(Encoding.ASCII.GetBytes("00:11:22:33:44:55")), "00:11:22:33:44:55".Hash());
+            Assert.NotEqual("日本".Hash(), "中国".Hash());
         }
 
         [Fact]

@@ -38,6 +38,8 @@ namespace Lorveren.Importer
 
         private void Import_Click(object sender, EventArgs e)
         {
+            // Disabled here on the UI thread, so a second click or Enter starts no second import.
+            ChangeUIPreprocess();
             // A background thread does not keep the process alive if the form closes during an
             // import.
             Thread thread = new Thread(ImportThreadStart);

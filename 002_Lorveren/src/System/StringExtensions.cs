@@ -28,9 +28,8 @@ namespace System {
 			}
 
 			if ( encoding == null ) {
-				// ASCII turns any non-ASCII character into '?', so distinct strings can hash
-				// alike.
-				encoding = Encoding.ASCII;
+				// UTF-8 keeps every character, and gives ASCII text the same bytes as ASCII.
+				encoding = Encoding.UTF8;
 			}
 
 			var bytes = encoding.GetBytes( value );

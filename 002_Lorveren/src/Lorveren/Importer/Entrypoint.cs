@@ -160,6 +160,7 @@ namespace Lorveren.Importer
 
             //プロキシサーバー認証情報を初期化します。
             ProxyCredentials.Init();
+            isUpn = false;
             //==========================
             string asmVerInfo = System.Windows.Forms.Application.ProductVersion;
             CertificateIdentifier cert = new CertificateIdentifier();
@@ -290,10 +291,9 @@ namespace Lorveren.Importer
                 settings.DeviceKey, session, input, settings.UserPassword, pfxPassword,
                 settings.Error, settings.SessionError, isUserContext);
 
-            // isUpn is set by EnsureSuccessResponse when the server returns error code 9. It is
-            // static and is never reset in this class, so a value from an earlier Execute in the
-            // same process carries over. On the asset-tool path a UPN response does not return
-            // null, so this block is skipped.
+            // isUpn is set by EnsureSuccessResponse when the server returns error code 9, and
+            // cleared at the start of each Execute. On the asset-tool path a UPN response does not
+            // return null, so this block is skipped.
             if (isUpn == true && device == null)
             {
                 if (input.AssetManagementTool.Equals(IsNotInstallRootCertificate))

@@ -130,6 +130,8 @@ namespace Lorveren.Importer
             // Invoke marshals to the UI thread; controls are disabled and closing is blocked
             // before the request starts.
             this.Invoke(new Action(this.ChangeUIPreprocess));
+            this._iex = null;
+            this._ex = null;
 
             try
             {

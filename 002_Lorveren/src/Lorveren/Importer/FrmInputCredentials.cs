@@ -81,11 +81,12 @@ namespace Lorveren.Importer
             }
 
             // Splits on the last '@', so "user@corp@domain" gives the user name "user@corp" and
-            // the domain "domain". Without an '@', Domain keeps whatever value it held before.
+            // the domain "domain". Without an '@', the domain of an earlier attempt is cleared.
             int idx = this.txtUserName.Text.LastIndexOf("@");
             if (idx < 0)
             {
                 ProxyCredentials.UserName = this.txtUserName.Text;
+                ProxyCredentials.Domain = string.Empty;
             }
             else
             {
@@ -108,6 +109,8 @@ namespace Lorveren.Importer
         private void UserAuthenticateThreadStart()
         {
             this.Invoke(new Action(this.ChangeUIPreprocess));
+            this._iex = null;
+            this._ex = null;
 
             try
             {
