@@ -38,7 +38,8 @@ namespace Lorveren.Importer
 
         private void Import_Click(object sender, EventArgs e)
         {
-            // Disabled here on the UI thread, so a second click or Enter starts no second import.
+            // Disabled here, on the UI thread before the worker starts, so a second click or Enter
+            // starts no second import.
             ChangeUIPreprocess();
             // A background thread does not keep the process alive if the form closes during an
             // import.
@@ -49,9 +50,8 @@ namespace Lorveren.Importer
 
         private void ImportThreadStart(object identifier)
         {
-            // Controls may only be touched on the UI thread, so both UI updates are marshalled
-            // through Invoke.
-            this.Invoke(new Action(ChangeUIPreprocess));
+            // Controls may only be touched on the UI thread, so the result is handed back through
+            // Invoke.
             ImportResult result = Entrypoint.Execute((string)identifier, _certIdentifier, _settings);
             this.Invoke(new Action<ImportResult>(ChangeUIPostprocess), result);
         }
