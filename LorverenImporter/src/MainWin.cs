@@ -77,7 +77,7 @@ namespace Lorveren.Importer
             {
                 ImportException ex = result.ErrorData;
                 // This error code closes the form quietly with no error dialog.
-                if (ex.ErrorCode.ToString().Equals("FrmInputAuthCodeClose"))
+                if (ImportErrorCode.FrmInputAuthCodeClose.Equals(ex.ErrorCode))
                 {
                     askToClose = false;
                     this.Close();

@@ -120,11 +120,11 @@ namespace Lorveren.Importer
                     certIdentifier = CertificateIdentifier.SetAssetManagementToolParamater(appSettings);
                     // A first argument of "1" or "0" picks the mode; "1" also reads more settings
                     // from the arguments.
-                    if ((args.Length >= 1) && (args[0].Equals("1") || args[0].Equals("0")))
+                    if ((args.Length >= 1) && (args[0].Equals(Entrypoint.IsExecAssetManagementTool) || args[0].Equals(Entrypoint.IsExecNormal)))
                     {
                         certIdentifier.AssetManagementTool = args[0];
 
-                        if (args[0].Equals("1"))
+                        if (args[0].Equals(Entrypoint.IsExecAssetManagementTool))
                         {
                             certIdentifier = CertificateIdentifier.updateConfigFromArgs(args, certIdentifier);
                         }
@@ -133,18 +133,18 @@ namespace Lorveren.Importer
                     {
                         // Anything other than "1" is treated as "0", so later checks only ever see
                         // these two values.
-                        if (string.IsNullOrEmpty(certIdentifier.AssetManagementTool) || !certIdentifier.AssetManagementTool.Equals("1"))
+                        if (string.IsNullOrEmpty(certIdentifier.AssetManagementTool) || !certIdentifier.AssetManagementTool.Equals(Entrypoint.IsExecAssetManagementTool))
                         {
-                            certIdentifier.AssetManagementTool = "0";
+                            certIdentifier.AssetManagementTool = Entrypoint.IsExecNormal;
                         }
                     }
 
-                    if (string.IsNullOrEmpty(certIdentifier.InstallRootCertificate) || !certIdentifier.InstallRootCertificate.Equals("1"))
+                    if (string.IsNullOrEmpty(certIdentifier.InstallRootCertificate) || !certIdentifier.InstallRootCertificate.Equals(Entrypoint.IsInstallRootCertificate))
                     {
-                        certIdentifier.InstallRootCertificate = "0";
+                        certIdentifier.InstallRootCertificate = Entrypoint.IsNotInstallRootCertificate;
                     }
 
-                    if (certIdentifier.AssetManagementTool.Equals("0"))
+                    if (certIdentifier.AssetManagementTool.Equals(Entrypoint.IsExecNormal))
                     {
                         if (args.Length == 1)
                         {

@@ -33,8 +33,8 @@ namespace Lorveren.Importer {
 				// 自己署名の場合
 				else if ( cert.Issuer == cert.Subject ) {
 					// 資産管理ツール利用なし、または資産管理で利用ありかつルート証明書をコンピュータストアへインストール する場合
-					if ( assetManagementTool.Equals( "0" ) ||
-						( assetManagementTool.Equals( "1" ) && installRootCert.Equals( "1" ) ) ) {
+					if ( assetManagementTool.Equals( Entrypoint.IsExecNormal ) ||
+						( assetManagementTool.Equals( Entrypoint.IsExecAssetManagementTool ) && installRootCert.Equals( Entrypoint.IsInstallRootCertificate ) ) ) {
 						rootCerts.Add( cert );
 					}
 				}

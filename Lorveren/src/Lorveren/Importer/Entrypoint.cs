@@ -168,11 +168,10 @@ namespace Lorveren.Importer
             try
             {
 
-                // The AssetManagementTool value is compared with IsNotInstallRootCertificate
-                // ("0"), which has the same value as IsExecNormal. So this branch is the normal,
-                // parameter-file path. A null AssetManagementTool throws NullReferenceException
-                // here, which the FormatException catch does not translate.
-                if (input.AssetManagementTool.Equals(IsNotInstallRootCertificate))
+                // This branch is the normal, parameter-file path. A null AssetManagementTool
+                // throws NullReferenceException here, which the FormatException catch does not
+                // translate.
+                if (input.AssetManagementTool.Equals(IsExecNormal))
                 {
                     // @args == 'null' OR "\r\n" OR "SiteId|CertAuthId|PorcyId|ReqId"
                     cert = CertificateIdentifier.Parse(certId ?? "");
@@ -193,7 +192,7 @@ namespace Lorveren.Importer
             {
                 throw new ImportException(ImportErrorCode.InvalidCertificateIdentifier);
             }
-            if (input.AssetManagementTool.Equals(IsNotInstallRootCertificate))
+            if (input.AssetManagementTool.Equals(IsExecNormal))
             {
                 Trace.TraceInformation("strSd: {0}", input.SiteId);
                 Trace.TraceInformation("strCd: {0}", input.CertificateAuthorityId);
@@ -218,7 +217,7 @@ namespace Lorveren.Importer
             bool isUserContext = input.PolicyId.Contains("UCS");    // UCの場合にはユーザーコンテキスト証明書とする
 
             //==========================
-            if (input.AssetManagementTool.Equals(IsNotInstallRootCertificate))
+            if (input.AssetManagementTool.Equals(IsExecNormal))
             {
                 // プロキシ設定を取得してセットします。
                 WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
@@ -251,7 +250,7 @@ namespace Lorveren.Importer
                 var proxy = WebRequest.DefaultWebProxy;
                 //認証用プロキシの取得
                 var proxyHost = proxy.GetProxy(new Uri(settings.Greeting)).Host;
-                if (input.AssetManagementTool.Equals(IsNotInstallRootCertificate))
+                if (input.AssetManagementTool.Equals(IsExecNormal))
                 {
                     session = FrmInputCredentials.ShowMiniForm(settings.Greeting, input, proxyHost, UserAgent + '/' + asmVerInfo);
                 }
@@ -267,7 +266,7 @@ namespace Lorveren.Importer
                 if (ep_ex != null) { throw ep_ex; }
                 if (session == null)
                 {
-                    if (input.AssetManagementTool.Equals(IsNotInstallRootCertificate))
+                    if (input.AssetManagementTool.Equals(IsExecNormal))
                     {
                         throw new ImportException(ImportErrorCode.FrmInputAuthCodeClose);
                     }
@@ -296,7 +295,7 @@ namespace Lorveren.Importer
             // return null, so this block is skipped.
             if (isUpn == true && device == null)
             {
-                if (input.AssetManagementTool.Equals(IsNotInstallRootCertificate))
+                if (input.AssetManagementTool.Equals(IsExecNormal))
                 {   //通常の実行
 
                     //認証情報を初期化します。
@@ -324,7 +323,7 @@ namespace Lorveren.Importer
             // CA certificates are fetched for every normal run. On the asset-tool path they are
             // fetched only when InstallRootCertificate is "1". Otherwise root stays an empty
             // collection. InstallCertificates repeats this condition.
-            if (input.AssetManagementTool.Equals(IsNotInstallRootCertificate) ||
+            if (input.AssetManagementTool.Equals(IsExecNormal) ||
                 (input.AssetManagementTool.Equals(IsExecAssetManagementTool) && input.InstallRootCertificate.Equals(IsInstallRootCertificate)))
             {
                 Trace.TraceInformation("[RetrieveCACertificates] Start.");
@@ -545,7 +544,7 @@ namespace Lorveren.Importer
 
             //UPNによるユーザー認証の場合には、
             //UPN確認画面を実行する。
-            if (isUpn == true && input.AssetManagementTool.Equals(IsNotInstallRootCertificate))
+            if (isUpn == true && input.AssetManagementTool.Equals(IsExecNormal))
             {
                 return null;
             }
@@ -683,7 +682,7 @@ namespace Lorveren.Importer
                 // exceptions pass through unchanged.
                 CertificateInstaller.InstallDeviceCertificate(device, location, assetManagementTool, installRootCert);
 
-                if (assetManagementTool.Equals(IsNotInstallRootCertificate) ||
+                if (assetManagementTool.Equals(IsExecNormal) ||
                 (assetManagementTool.Equals(IsExecAssetManagementTool) && installRootCert.Equals(IsInstallRootCertificate)))
                 {
                     CertificateInstaller.InstallRootCertificates(root, location);

@@ -108,7 +108,7 @@ namespace Lorveren.Importer
             // The value "0" selects the request-id form of the request; any other value sends
             // organisation fields in place of the request id. A null AssetManagementTool throws
             // here.
-            if (param.AssetManagementTool.Equals("0"))
+            if (param.AssetManagementTool.Equals(Entrypoint.IsExecNormal))
             {
                 var data = new DeviceKeyRetrievalModel
                 {
@@ -259,7 +259,7 @@ namespace Lorveren.Importer
             NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();
 
             StoreResultModel data;
-            if (param.AssetManagementTool.Equals("0"))
+            if (param.AssetManagementTool.Equals(Entrypoint.IsExecNormal))
             {
                 data = new StoreResultModel
                 {
@@ -336,7 +336,7 @@ namespace Lorveren.Importer
 
             string cert_policy = String.Format("{0}/{1}", param.CertificateAuthorityId, param.PolicyId);
 
-            if (param.AssetManagementTool.Equals("0"))
+            if (param.AssetManagementTool.Equals(Entrypoint.IsExecNormal))
             {
                 var data = new GreetingModel
                 {
