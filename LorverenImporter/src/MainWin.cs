@@ -5,8 +5,6 @@ using System.Web;
 
 namespace Lorveren.Importer
 {
-    public delegate void Action();
-
     /// <summary>
     /// Entry form for the certificate identifier; the import runs on a worker thread while the form
     /// stays responsive.

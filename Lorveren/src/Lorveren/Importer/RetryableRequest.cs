@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 
 namespace Lorveren.Importer
 {
-    internal delegate void Action();
-
     /// <summary>
     /// Runs a request again while the server answers 503, doubling the wait each time.
     /// </summary>
