@@ -95,21 +95,19 @@ namespace Lorveren.Importer
 
                     string value = "";
 
-                    string str3 = "IsUserAdministrator():";
-                    bool flag = IsUserAdministrator();
-                    Trace.TraceInformation(str3 + flag.ToString());
+                    Trace.TraceInformation("IsUserAdministrator():" + IsUserAdministrator());
 
                     NameValueCollection appSettings = ConfigurationManager.AppSettings;
 
-                    SettingProperties SP = new SettingProperties();
+                    SettingProperties settings = new SettingProperties();
                     try
                     {
-                        SP = SettingProperties.CheckSettingProperties(appSettings);
+                        settings = SettingProperties.CheckSettingProperties(appSettings);
                         // Values come from settings as strings; int.Parse throws on text that is
                         // not a number. A timeout of 30 becomes 30000 ms.
-                        RetryableRequest.maxRetryCount = int.Parse(SP.MaxRetryCount);
-                        RetryableRequest.initialWaitTimeSecond = int.Parse(SP.InitialWaitTimeSecond);
-                        WebRequestExtensions.httpWebRequestTimeout = int.Parse(SP.HttpWebRequestTimeout) * 1000;
+                        RetryableRequest.maxRetryCount = int.Parse(settings.MaxRetryCount);
+                        RetryableRequest.initialWaitTimeSecond = int.Parse(settings.InitialWaitTimeSecond);
+                        WebRequestExtensions.httpWebRequestTimeout = int.Parse(settings.HttpWebRequestTimeout) * 1000;
                     }
                     catch (ImportException e)
                     {
@@ -151,16 +149,15 @@ namespace Lorveren.Importer
                             // In interactive mode a single argument is a URL-encoded link;
                             // stripping the CustomURL prefix leaves the bare identifier.
                             value = HttpUtility.UrlDecode(args[0]);
-                            string key = "CustomURL";
-                            string custom = appSettings[key];
-                            value = value.Replace(custom, "");
+                            string customUrl = appSettings["CustomURL"];
+                            value = value.Replace(customUrl, "");
                             try
                             {
-                                CertificateIdentifier pars = CertificateIdentifier.Parse(value);
+                                CertificateIdentifier parsed = CertificateIdentifier.Parse(value);
                                 // Policies containing "CCS" need admin rights, so the process
                                 // restarts elevated with the same argument and this instance
                                 // exits.
-                                if (pars.PolicyId.Contains("CCS"))
+                                if (parsed.PolicyId.Contains("CCS"))
                                 {
                                     if (!IsUserAdministrator())
                                     {
@@ -200,7 +197,7 @@ namespace Lorveren.Importer
 
                         Application.EnableVisualStyles();
                         Application.SetCompatibleTextRenderingDefault(false);
-                        MainWin mainForm = new MainWin(value ?? "", certIdentifier, SP);
+                        MainWin mainForm = new MainWin(value ?? "", certIdentifier, settings);
 
                         Application.Run(mainForm);
                     }
@@ -208,7 +205,7 @@ namespace Lorveren.Importer
                     {
                         // In asset-management mode there is no UI; value is always empty here, so
                         // the identifier has to come from certIdentifier.
-                        ImportResult importResult = Entrypoint.Execute(value, certIdentifier, SP);
+                        ImportResult importResult = Entrypoint.Execute(value, certIdentifier, settings);
 
                         EndProcessBackGround(importResult);
                     }

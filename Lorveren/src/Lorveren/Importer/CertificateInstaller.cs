@@ -45,19 +45,19 @@ namespace Lorveren.Importer {
 			}
 
 			// Stores are filled in the order Root, My, CertificateAuthority.
-			foreach ( var a in new [] {
+			foreach ( var group in new [] {
 				new { Store = StoreName.Root, Certificates = rootCerts },
                 new { Store = StoreName.My, Certificates = myCerts },
                 new { Store = StoreName.CertificateAuthority, Certificates = sequencialCerts }
             } ) {
-				var certificatesArray = a.Certificates.ToArray();
+				var certificatesArray = group.Certificates.ToArray();
 				// Skipping empty groups avoids opening a store for writing when nothing would be
 				// added.
 				if ( certificatesArray.Length == 0 ) {
 					continue;
 				}
 
-				var store = new X509Store( a.Store, location );
+				var store = new X509Store( group.Store, location );
 				var certificates = new X509Certificate2Collection( certificatesArray );
 
 				// A failure in Open or Add skips Close, leaving the store open.

@@ -33,9 +33,9 @@ namespace Lorveren.Importer {
 			}
 
 			// 証明書情報JSONをパースしてセット
-			cert[] x;
+			cert[] entries;
 			try {
-				x = JsonConvert.DeserializeObject<cert[]>( certificatesJson );
+				entries = JsonConvert.DeserializeObject<cert[]>( certificatesJson );
 			} catch {
 				// Any deserialization error is reported as a FormatException, hiding the original
 				// cause.
@@ -43,9 +43,9 @@ namespace Lorveren.Importer {
 			}
 
 			var certificates = new X509Certificate2Collection();
-			// Input of the JSON literal "null" leaves x null and throws here.
-			for ( var i = 0; i < x.Length; i++ ) {
-				var cert = x[i];
+			// Input of the JSON literal "null" leaves entries null and throws here.
+			for ( var i = 0; i < entries.Length; i++ ) {
+				var cert = entries[i];
 
 				try {
 					// A missing pem field is forced into the catch below so it reports the same
@@ -55,8 +55,8 @@ namespace Lorveren.Importer {
 					}
 
 					// The pem field holds bare base64 DER; PEM header lines would fail decoding.
-					var cert2 = Convert.FromBase64String( cert.pem );
-					certificates.Add( new X509Certificate2( cert2 ) );
+					var der = Convert.FromBase64String( cert.pem );
+					certificates.Add( new X509Certificate2( der ) );
 				} catch {
 					// The first bad entry aborts the whole parse; no partial collection is
 					// returned.

@@ -149,8 +149,7 @@ namespace Lorveren.Importer
                 return null;
             // The resource key is the enum member name, so renaming an ImportErrorCode member
             // silently gives a null description unless the resource is renamed too.
-            var ceText = SendImportResultErrorMessages.ResourceManager.GetString(result.ErrorData.ErrorCode.ToString());
-            return ceText;
+            return SendImportResultErrorMessages.ResourceManager.GetString(result.ErrorData.ErrorCode.ToString());
         }
 
         private static string ExecuteInternal(string certId, CertificateIdentifier input, SettingProperties settings)
@@ -338,11 +337,11 @@ namespace Lorveren.Importer
             // Only the first certificate in the PFX that has a private key is taken as the
             // installed device certificate. If none has one, null is returned, and Execute then
             // reports RESULT_NG even though installation succeeded.
-            foreach (var cert2 in device)
+            foreach (var certificate in device)
             {
-                if (cert2.HasPrivateKey)
+                if (certificate.HasPrivateKey)
                 {
-                    return cert2.GetCertificateCN();
+                    return certificate.GetCertificateCN();
                 }
             }
 

@@ -76,11 +76,11 @@ namespace Lorveren.Importer
             _isUserContext = isUserContext;
 
             form.ShowDialog();
-            X509Certificate2Collection retm = form.ReturnValue;
+            X509Certificate2Collection certificates = form.ReturnValue;
             // ReturnValue is read before Dispose, so the result survives disposal of the form.
             form.Dispose();
 
-            return retm;
+            return certificates;
         }
 
         private void btnSubmit_Click(object sender, EventArgs e)

@@ -56,10 +56,10 @@ namespace Lorveren.Importer
 
             var form = new FrmInputCredentials();
             form.ShowDialog();
-            IEnumerable<Cookie> retema = form.Ret;
+            IEnumerable<Cookie> cookies = form.Ret;
             form.Dispose();
 
-            return retema;
+            return cookies;
         }
 
         private void btnSubmit_Click(object sender, EventArgs e)

@@ -55,7 +55,7 @@ namespace Lorveren.Importer
             int paddinglen = 2 - (buffer.Length - 1) % 3;
 
             string ret = Convert.ToBase64String(buffer);
-            ret = ret.Substring(0, ret.Length - paddinglen).Replace('+', (char)0x2d).Replace('/', (char)0x5f);
+            ret = ret.Substring(0, ret.Length - paddinglen).Replace('+', '-').Replace('/', '_');
             return ret;
         }
 

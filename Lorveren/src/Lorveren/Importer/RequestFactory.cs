@@ -183,15 +183,13 @@ namespace Lorveren.Importer
 
                     first = false;
 
-                    var sb16 = new StringBuilder();
+                    var hex = new StringBuilder();
                     foreach (byte b in digest)
                     {
-                        sb16.Append(b.ToString("X2"));
+                        hex.Append(b.ToString("X2"));
                     }
 
-                    string bufstr = sb16.ToString();
-
-                    buf.Append(bufstr);
+                    buf.Append(hex.ToString());
                 }
             }
 

@@ -19,10 +19,10 @@ namespace Lorveren.Importer
         public static HttpWebResponse Run(Func<HttpWebResponse> function)
         {
             // Blocks the caller until the request, including all waits, has finished.
-            return AyncRun(function).GetAwaiter().GetResult();
+            return RunAsync(function).GetAwaiter().GetResult();
         }
 
-        private static async Task<HttpWebResponse> AyncRun(Func<HttpWebResponse> function)
+        private static async Task<HttpWebResponse> RunAsync(Func<HttpWebResponse> function)
         {
             var retryCount = 0;
             var waitTimeSecond = initialWaitTimeSecond;

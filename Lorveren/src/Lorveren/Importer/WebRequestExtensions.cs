@@ -67,7 +67,7 @@ namespace Lorveren.Importer
                 throw new ArgumentNullException("requestUri");
             }
 
-            var queryString = (string)null;
+            string queryString = null;
 
             if (parameters != null)
             {

@@ -11,9 +11,9 @@ namespace System.Security.Cryptography.X509Certificates {
 			// Splitting on every comma breaks a CN whose value contains an escaped comma.
 			var items = certificate.Subject.Split( ',' );
 			foreach ( var item in items ) {
-				var items2 = item.Trim().Split( new[] { '=' }, 2 );
-				if ( items2.Length == 2 && items2[0] == "CN" ) {
-					return items2[1];
+				var keyValue = item.Trim().Split( new[] { '=' }, 2 );
+				if ( keyValue.Length == 2 && keyValue[0] == "CN" ) {
+					return keyValue[1];
 				}
 			}
 			// Null when the subject has no CN component.
